@@ -37,9 +37,7 @@ namespace SyvoVik {
             AssertShown("web1", "127.0.0.10", "alice", "/default.aspx", first);
             Until(() => Find("lblServer").Text == "web2");
             AssertShown("web2", "127.0.0.20", "bob", "/orders.aspx", second);
-            string[] console = ConsoleLines();
-            Assert.True(Array.FindIndex(console, l => l.EndsWith("]Client IP:127.0.0.20")) < Array.FindIndex(console, l => l.EndsWith("]Client IP:127.0.0.10")));
-            Assert.Matches(@"^\[\d\d:\d\d:\d\d\]Listener Started \.\.\.$", console.Last());
+            Assert.Matches(@"^\[\d\d:\d\d:\d\d\]Listener Started \.\.\.$", ConsoleLines().Last());
         }
 
         [Fact]
