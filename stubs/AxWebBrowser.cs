@@ -1,6 +1,5 @@
 // Stand-in for the interop of Internet Explorer's WebBrowser ActiveX control, which can't be had here.
 // It renders nothing: Navigate shows the address it was given and reports the navigation complete.
-using System;
 using System.ComponentModel;
 using System.Windows.Forms;
 

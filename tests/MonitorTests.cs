@@ -88,15 +88,15 @@ namespace SyvoVik {
             Until(() => Find("lblServer").Text == "web2");
             Exit();
 
-            Assert.Equal(new[] { "web1", "web2" }, File.ReadAllLines("monitor_on_server.txt"));
-            Assert.Equal(new[] { "127.0.0.10", "127.0.0.20" }, File.ReadAllLines("monitor_on_clientip.txt"));
-            Assert.Equal(new[] { "alice", "bob" }, File.ReadAllLines("monitor_on_user.txt"));
-            Assert.Equal(new[] { "/a.aspx", "/b.aspx" }, File.ReadAllLines("monitor_on_aspx.txt"));
+            string[] comboBoxes = { "cmbServer", "cmbClientIP", "cmbUser", "cmbASPX" };
+            string[][] values = { new[] { "web1", "web2" }, new[] { "127.0.0.10", "127.0.0.20" }, new[] { "alice", "bob" }, new[] { "/a.aspx", "/b.aspx" } };
+            for (int i = 0; i < Lists.Length; i++) {
+                Assert.Equal(values[i], File.ReadAllLines(Lists[i]));
+            }
             form = Start();
-            Assert.Equal(new[] { "web1", "web2" }, Items("cmbServer"));
-            Assert.Equal(new[] { "127.0.0.10", "127.0.0.20" }, Items("cmbClientIP"));
-            Assert.Equal(new[] { "alice", "bob" }, Items("cmbUser"));
-            Assert.Equal(new[] { "/a.aspx", "/b.aspx" }, Items("cmbASPX"));
+            for (int i = 0; i < Lists.Length; i++) {
+                Assert.Equal(values[i], Items(comboBoxes[i]));
+            }
         }
 
         static frmMonitor Start() {
