@@ -91,7 +91,9 @@ namespace SyvoVik {
                 }
                 fsServer.Close();
             }
-            this.cmbServer.SelectedText = "All";
+            if (cmbServer.FindStringExact("All") == -1)
+                cmbServer.Items.Add("All");
+            this.cmbServer.SelectedItem = "All";
 
             //Load Client IP List
             if (File.Exists((Application.StartupPath + "\\monitor_on_clientip.txt"))) {
@@ -103,7 +105,9 @@ namespace SyvoVik {
                 }
                 fsServer.Close();
             }
-            this.cmbClientIP.SelectedText = "All";
+            if (cmbClientIP.FindStringExact("All") == -1)
+                cmbClientIP.Items.Add("All");
+            this.cmbClientIP.SelectedItem = "All";
 
             //Load User List
             if (File.Exists((Application.StartupPath + "\\monitor_on_user.txt"))) {
@@ -115,7 +119,9 @@ namespace SyvoVik {
                 }
                 fsServer.Close();
             }
-            this.cmbUser.SelectedText = "All";
+            if (cmbUser.FindStringExact("All") == -1)
+                cmbUser.Items.Add("All");
+            this.cmbUser.SelectedItem = "All";
 
             //Load ASPX List
             if (File.Exists((Application.StartupPath + "\\monitor_on_aspx.txt"))) {
@@ -127,7 +133,9 @@ namespace SyvoVik {
                 }
                 fsServer.Close();
             }
-            this.cmbASPX.SelectedText = "All";
+            if (cmbASPX.FindStringExact("All") == -1)
+                cmbASPX.Items.Add("All");
+            this.cmbASPX.SelectedItem = "All";
 
             OnDataArrived += new EventHandler(Data_Arrived);
 
@@ -557,6 +565,10 @@ namespace SyvoVik {
         }
     
         private void ConsoleWrite(string strInput) {
+            if (IsHandleCreated && InvokeRequired) {
+                BeginInvoke(new Action<string>(ConsoleWrite), strInput);
+                return;
+            }
             if (lstConsole.Items.Count >  100) {
                 lstConsole.Items.Clear();
             }
@@ -643,7 +655,9 @@ namespace SyvoVik {
                     && (mMonitorOn[3] != lblASPX.Text))
                     bMonitor = false;
 
-                if (bMonitor) {
+                Uri uri;
+                if (bMonitor && Uri.TryCreate(strData, UriKind.Absolute, out uri)
+                    && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)) {
                     tmrNavigate.Enabled = false;
                     axWebBrowser1.Navigate(strData, ref ss1, ref ss1, ref ss1, ref ss1);
                 }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -14,6 +16,8 @@ namespace SyvoVik {
         frmMonitor form;
 
         public MonitorTests() {
+            // As under a debugger: a control touched from another thread throws.
+            Control.CheckForIllegalCrossThreadCalls = true;
             foreach (string list in Lists) {
                 File.Delete(list);
             }
@@ -38,6 +42,12 @@ namespace SyvoVik {
             Until(() => Find("lblServer").Text == "web2");
             AssertShown("web2", "127.0.0.20", "bob", "/orders.aspx", second);
             Assert.Matches(@"^\[\d\d:\d\d:\d\d\]Listener Started \.\.\.$", ConsoleLines().Last());
+
+            // A monitor closing on this host ends this listener too, which logs it while its Console is shown.
+            ((TabControl)Find("tabControl1")).SelectedIndex = 2;
+            Program.Multicast(Dns.GetHostName().Trim().ToUpper() + "@CLOSE");
+            Until(() => ConsoleLines()[0].EndsWith("]Listener thread finished..."));
+            ((TabControl)Find("tabControl1")).SelectedIndex = 0;
         }
 
         [Fact]
@@ -46,10 +56,10 @@ namespace SyvoVik {
             Program.Send("web1", "127.0.0.20", "", "/b.aspx", "");
             Until(() => Find("lblASPX").Text == "/b.aspx");
 
-            Assert.Equal(new[] { "web1" }, Items("cmbServer"));
-            Assert.Equal(new[] { "127.0.0.10", "127.0.0.20" }, Items("cmbClientIP"));
-            Assert.Equal(new[] { "alice" }, Items("cmbUser"));
-            Assert.Equal(new[] { "/a.aspx", "/b.aspx" }, Items("cmbASPX"));
+            Assert.Equal(new[] { "All", "web1" }, Items("cmbServer"));
+            Assert.Equal(new[] { "127.0.0.10", "127.0.0.20", "All" }, Items("cmbClientIP"));
+            Assert.Equal(new[] { "alice", "All" }, Items("cmbUser"));
+            Assert.Equal(new[] { "/a.aspx", "/b.aspx", "All" }, Items("cmbASPX"));
         }
 
         [Fact]
@@ -64,6 +74,14 @@ namespace SyvoVik {
             string match = Program.Send("web1", "127.0.0.30", "carol", "/c.aspx", "");
             Until(() => Browser().Text == match);
             Until(() => Find("lblMonitorOn").Text == "Server:web1,ClientIP:All,User:All,ASPX:All");
+
+            ((ComboBox)Find("cmbServer")).SelectedItem = "All";
+            string any = Program.Send("web2", "127.0.0.20", "bob", "/b.aspx", "");
+            Until(() => Browser().Text == any);
+            // Only web addresses are navigated to.
+            Program.Multicast(chosen.Replace("http://", "file://"));
+            Until(() => Find("lblUser").Text == "alice");
+            Assert.Equal(any, Browser().Text);
         }
 
         [Fact]
@@ -89,7 +107,7 @@ namespace SyvoVik {
             Exit();
 
             string[] comboBoxes = { "cmbServer", "cmbClientIP", "cmbUser", "cmbASPX" };
-            string[][] values = { new[] { "web1", "web2" }, new[] { "127.0.0.10", "127.0.0.20" }, new[] { "alice", "bob" }, new[] { "/a.aspx", "/b.aspx" } };
+            string[][] values = { new[] { "All", "web1", "web2" }, new[] { "127.0.0.10", "127.0.0.20", "All" }, new[] { "alice", "All", "bob" }, new[] { "/a.aspx", "/b.aspx", "All" } };
             for (int i = 0; i < Lists.Length; i++) {
                 Assert.Equal(values[i], File.ReadAllLines(Lists[i]));
             }
@@ -107,9 +125,9 @@ namespace SyvoVik {
 
         // Presses Exit and waits for the close command to end the listener thread.
         void Exit() {
-            ListBox console = (ListBox)Find("lstConsole");
+            Thread listener = (Thread)typeof(frmMonitor).GetField("mListnerThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             ((Button)Find("btnExit")).PerformClick();
-            Until(() => ((string)console.Items[0]).EndsWith("]Listener thread finished..."));
+            Assert.True(listener.Join(15000), "listener still running");
         }
 
         void AssertShown(string server, string clientIP, string user, string aspx, string address) {

@@ -21,11 +21,16 @@ namespace CaptureSender {
         public static string Send(string server, string clientIP, string user, string aspx, string page) {
             string fields = string.Join("<%!%>", page, user, clientIP, server, aspx);
             string address = "http://" + server + "/ASPNETCAPTURELOG/" + HttpUtility.UrlEncode(HttpUtility.UrlEncode(fields));
-            byte[] bytes = Encoding.ASCII.GetBytes(address);
+            Multicast(address);
+            return address;
+        }
+
+        // Multicasts one datagram holding text.
+        public static void Multicast(string text) {
+            byte[] bytes = Encoding.ASCII.GetBytes(text);
             using (UdpClient client = new UdpClient()) {
                 client.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Parse("224.0.0.1"), 8324));
             }
-            return address;
         }
     }
 }
