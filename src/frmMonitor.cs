@@ -82,7 +82,7 @@ namespace SyvoVik {
             mnMaxEntries = (this.pnlGrid.ClientRectangle.Width / mnTimeInterval);
 
             //Load Server List
-            if (File.Exists((Application.StartupPath + "\\monitor_on_server.txt"))) {
+            if (File.Exists("monitor_on_server.txt")) {
                 FileStream fsServer = new FileStream("monitor_on_server.txt", FileMode.OpenOrCreate, System.IO.FileAccess.Read);
                 StreamReader sr = new StreamReader(fsServer);
                 string s =  "";
@@ -96,7 +96,7 @@ namespace SyvoVik {
             this.cmbServer.SelectedItem = "All";
 
             //Load Client IP List
-            if (File.Exists((Application.StartupPath + "\\monitor_on_clientip.txt"))) {
+            if (File.Exists("monitor_on_clientip.txt")) {
                 FileStream fsServer = new FileStream("monitor_on_clientip.txt", FileMode.OpenOrCreate, System.IO.FileAccess.Read);
                 StreamReader sr = new StreamReader(fsServer);
                 string s =  "";
@@ -110,7 +110,7 @@ namespace SyvoVik {
             this.cmbClientIP.SelectedItem = "All";
 
             //Load User List
-            if (File.Exists((Application.StartupPath + "\\monitor_on_user.txt"))) {
+            if (File.Exists("monitor_on_user.txt")) {
                 FileStream fsServer = new FileStream("monitor_on_user.txt", FileMode.OpenOrCreate, System.IO.FileAccess.Read);
                 StreamReader sr = new StreamReader(fsServer);
                 string s =  "";
@@ -124,7 +124,7 @@ namespace SyvoVik {
             this.cmbUser.SelectedItem = "All";
 
             //Load ASPX List
-            if (File.Exists((Application.StartupPath + "\\monitor_on_aspx.txt"))) {
+            if (File.Exists("monitor_on_aspx.txt")) {
                 FileStream fsServer = new FileStream("monitor_on_aspx.txt", FileMode.OpenOrCreate, System.IO.FileAccess.Read);
                 StreamReader sr = new StreamReader(fsServer);
                 string s =  "";
@@ -616,7 +616,9 @@ namespace SyvoVik {
             lock (mHtmlQueue) {
                 mHtmlQueue.Enqueue(((DataArrivedEventArgs)e).Data);
             }
-            mGridData[mnIndex] = ((int)(mGridData[mnIndex]) + 2);
+            lock (mGridData) {
+                mGridData[mnIndex] = ((int)(mGridData[mnIndex]) + 2);
+            }
         }
 
         private void ProcessData(string strData) {
@@ -737,6 +739,9 @@ namespace SyvoVik {
                 g.DrawLine(Pens.Yellow, (mnIndex * mnTimeInterval), 0, (mnIndex * mnTimeInterval), pnlGrid.ClientRectangle.Height);
 
                 if (mnIndex ==  0) {
+                    e.Graphics.DrawImageUnscaled(bitmap, 0, 0);
+                    g.Dispose();
+                    bitmap.Dispose();
                     return;
                 }
 
@@ -775,15 +780,17 @@ namespace SyvoVik {
         }
 
         private void tmrStatistic_Tick(object sender, System.EventArgs e) {
-            mnIndex++;
-            if (mnIndex >= mnMaxEntries) {
-                mnIndex = 0;
-                mbTurnOver = true;
+            lock (mGridData) {
+                mnIndex++;
+                if (mnIndex >= mnMaxEntries) {
+                    mnIndex = 0;
+                    mbTurnOver = true;
+                }
+                else {
+                    pnlGrid.Invalidate();
+                }
+                mGridData[mnIndex + 1] = 0;
             }
-            else {
-                pnlGrid.Invalidate();
-            }
-            mGridData[mnIndex + 1] = 0;
 
             lblMonitorOn.Text = "Server:" + mMonitorOn[0] + 
                                 ",ClientIP:" + mMonitorOn[1] +
