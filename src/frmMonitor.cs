@@ -97,13 +97,13 @@ namespace SyvoVik {
 
             //Load Client IP List
             if (File.Exists("monitor_on_clientip.txt")) {
-                FileStream fsServer = new FileStream("monitor_on_clientip.txt", FileMode.OpenOrCreate, System.IO.FileAccess.Read);
-                StreamReader sr = new StreamReader(fsServer);
+                FileStream fsClientIP = new FileStream("monitor_on_clientip.txt", FileMode.OpenOrCreate, System.IO.FileAccess.Read);
+                StreamReader sr = new StreamReader(fsClientIP);
                 string s =  "";
                 while ((s = sr.ReadLine()) != null) {
                     cmbClientIP.Items.Add(s);
                 }
-                fsServer.Close();
+                fsClientIP.Close();
             }
             if (cmbClientIP.FindStringExact("All") == -1)
                 cmbClientIP.Items.Add("All");
@@ -111,13 +111,13 @@ namespace SyvoVik {
 
             //Load User List
             if (File.Exists("monitor_on_user.txt")) {
-                FileStream fsServer = new FileStream("monitor_on_user.txt", FileMode.OpenOrCreate, System.IO.FileAccess.Read);
-                StreamReader sr = new StreamReader(fsServer);
+                FileStream fsUser = new FileStream("monitor_on_user.txt", FileMode.OpenOrCreate, System.IO.FileAccess.Read);
+                StreamReader sr = new StreamReader(fsUser);
                 string s =  "";
                 while ((s = sr.ReadLine()) != null) {
                     cmbUser.Items.Add(s);
                 }
-                fsServer.Close();
+                fsUser.Close();
             }
             if (cmbUser.FindStringExact("All") == -1)
                 cmbUser.Items.Add("All");
@@ -125,13 +125,13 @@ namespace SyvoVik {
 
             //Load ASPX List
             if (File.Exists("monitor_on_aspx.txt")) {
-                FileStream fsServer = new FileStream("monitor_on_aspx.txt", FileMode.OpenOrCreate, System.IO.FileAccess.Read);
-                StreamReader sr = new StreamReader(fsServer);
+                FileStream fsASPX = new FileStream("monitor_on_aspx.txt", FileMode.OpenOrCreate, System.IO.FileAccess.Read);
+                StreamReader sr = new StreamReader(fsASPX);
                 string s =  "";
                 while ((s = sr.ReadLine()) != null) {
                     cmbASPX.Items.Add(s);
                 }
-                fsServer.Close();
+                fsASPX.Close();
             }
             if (cmbASPX.FindStringExact("All") == -1)
                 cmbASPX.Items.Add("All");
@@ -624,11 +624,11 @@ namespace SyvoVik {
         private void ProcessData(string strData) {
             try {
                 string strHtml = HttpUtility.UrlDecode(HttpUtility.UrlDecode(Regex.Split(strData, "ASPNETCAPTURELOG/")[1]));
-                string[] ss = Regex.Split(strHtml, "<%!%>");
-                lblUser.Text = ss[1];
-                lblClientIP.Text = ss[2];
-                lblServer.Text = ss[3];
-                lblASPX.Text = ss[4];
+                string[] fields = Regex.Split(strHtml, "<%!%>");
+                lblUser.Text = fields[1];
+                lblClientIP.Text = fields[2];
+                lblServer.Text = fields[3];
+                lblASPX.Text = fields[4];
 
                 ConsoleWrite(string.Format("Client IP:{0}\n{1}", this.lblClientIP.Text, strData));
 
@@ -642,7 +642,7 @@ namespace SyvoVik {
                     cmbASPX.Items.Add(lblASPX.Text);
 
                 // navigate
-                object ss1 = "";
+                object empty = "";
                 bool bMonitor = true;
                 if ((mMonitorOn[0] != "All")
                     && (mMonitorOn[0] != lblServer.Text))
@@ -661,7 +661,7 @@ namespace SyvoVik {
                 if (bMonitor && Uri.TryCreate(strData, UriKind.Absolute, out uri)
                     && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)) {
                     tmrNavigate.Enabled = false;
-                    axWebBrowser1.Navigate(strData, ref ss1, ref ss1, ref ss1, ref ss1);
+                    axWebBrowser1.Navigate(strData, ref empty, ref empty, ref empty, ref empty);
                 }
             }
             catch (System.Exception err) {
