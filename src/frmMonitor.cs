@@ -574,12 +574,9 @@ namespace SyvoVik {
             }
             strInput = ("[" 
                         + (DateTime.Now.ToString("HH:mm:ss", null) + ("]" + strInput)));
-            string x = strInput;
-            char[] y = {'\n'};
-            string[] z = x.Split(y);
-            foreach (string i in z) {
-                if ((i != "")) {
-                    lstConsole.Items.Insert(0, i);
+            foreach (string line in strInput.Split('\n')) {
+                if (line != "") {
+                    lstConsole.Items.Insert(0, line);
                 }
             }
         }
@@ -672,10 +669,8 @@ namespace SyvoVik {
         private void SendCloseCommand() {
             IPEndPoint ipep = new IPEndPoint(mGroupAddress,mPORT);
             string strCloseCmd = (Dns.GetHostName().Trim().ToUpper() + "@CLOSE");
-            int byteCount = System.Text.Encoding.ASCII.GetByteCount(strCloseCmd.ToCharArray());
-            Byte[] sendBytes = new Byte[(byteCount + 1)];
-            sendBytes = System.Text.Encoding.ASCII.GetBytes(strCloseCmd);
-            int nSentByte = mUDPClient.Send(sendBytes,byteCount,ipep);
+            Byte[] sendBytes = System.Text.Encoding.ASCII.GetBytes(strCloseCmd);
+            mUDPClient.Send(sendBytes,sendBytes.Length,ipep);
         }
 
         private void btnExit_Click(object sender, System.EventArgs e) {
@@ -746,23 +741,20 @@ namespace SyvoVik {
                 }
 
                 int i,
-                    j,
                     x1, y1, x2, y2;
                 for (i = 1; i < mnIndex; i++) {
-                    j = i;
                     x1 = ((i - 1) * mnTimeInterval);
                     x2 = (i * mnTimeInterval);
-                    y1 = (pnlGrid.ClientRectangle.Height - (int)mGridData[j - 1]);
-                    y2 = (pnlGrid.ClientRectangle.Height - (int)mGridData[j]);
+                    y1 = (pnlGrid.ClientRectangle.Height - (int)mGridData[i - 1]);
+                    y2 = (pnlGrid.ClientRectangle.Height - (int)mGridData[i]);
                     g.DrawLine(Pens.White, x1, y1, x2, y2);
                 }
                 if (mbTurnOver) {
                     for (i = mnIndex; i < mnMaxEntries; i++) {
-                        j = i;
                         x1 = ((i - 1) * mnTimeInterval);
                         x2 = (i * mnTimeInterval);
-                        y1 = (pnlGrid.ClientRectangle.Height - (int)mGridData[j - 1]);
-                        y2 = (pnlGrid.ClientRectangle.Height - (int)mGridData[j]);
+                        y1 = (pnlGrid.ClientRectangle.Height - (int)mGridData[i - 1]);
+                        y2 = (pnlGrid.ClientRectangle.Height - (int)mGridData[i]);
                         g.DrawLine(Pens.White, x1, y1, x2, y2);
                     }
                 }
