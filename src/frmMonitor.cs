@@ -723,12 +723,12 @@ namespace SyvoVik {
 
                 g.FillRectangle(Brushes.Black, pnlGrid.ClientRectangle);
     
-                for (int x = 0; x <= (pnlGrid.ClientRectangle.Width / 10f); x++) {
-                    g.DrawLine(Pens.Green, (x * 10f),  0, (x * 10f), pnlGrid.ClientRectangle.Height);
+                for (int x = 0; x <= (pnlGrid.ClientRectangle.Width / mDeltaX); x++) {
+                    g.DrawLine(Pens.Green, (x * mDeltaX),  0, (x * mDeltaX), pnlGrid.ClientRectangle.Height);
                 }
     
-                for (int y = 0; y < (pnlGrid.ClientRectangle.Height / 10f); y++) {
-                    g.DrawLine(Pens.Green, 0, (y * 10f), pnlGrid.ClientRectangle.Width, (y * 10f));
+                for (int y = 0; y < (pnlGrid.ClientRectangle.Height / mDeltaY); y++) {
+                    g.DrawLine(Pens.Green, 0, (y * mDeltaY), pnlGrid.ClientRectangle.Width, (y * mDeltaY));
                 }
     
                 g.DrawLine(Pens.Yellow, (mnIndex * mnTimeInterval), 0, (mnIndex * mnTimeInterval), pnlGrid.ClientRectangle.Height);
